@@ -1,0 +1,12 @@
+using Rhea.Common;
+
+namespace Tiger.IBusiness
+{
+    /// <summary>
+    /// Registered for dependency injection through IDependency.
+    /// </summary>
+    public interface ITest_Z:IDependency
+    {
+        void ZTest();
+    }
+}
