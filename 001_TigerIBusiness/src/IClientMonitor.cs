@@ -1,7 +1,6 @@
 using IMonitor = Rhea.Common.Interface.ITigerMonitor;
 using Tiger.Model;
 using System.Threading.Tasks;
-using MQTTnet.Client;
 using Rhea.Common;
 
 namespace Tiger.IBusiness

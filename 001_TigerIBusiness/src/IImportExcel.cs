@@ -6,6 +6,13 @@ using Tiger.Model;
 namespace Tiger.IBusiness
 {
     /// <summary>
+    /// Marks the shared spreadsheet import service.
+    /// </summary>
+    public interface ICommonImportExcel
+    {
+    }
+
+    /// <summary>
     /// Spreadsheet import for any entity type.
     /// </summary>
     public interface IImportExcel

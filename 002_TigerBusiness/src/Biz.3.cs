@@ -136,7 +136,7 @@ namespace Tiger.Business
                 {
                     //加载SqlSugar数据库配置文件
                     FileInfo fi2 = new FileInfo($"{AppDomain.CurrentDomain.BaseDirectory }Language.db");
-                    Rhea.Common.IDbBase dbLang = new Database()
+                    Database dbLang = new Database()
                     {
                         Name = fi2.Name,
                         Type = SqlSugar.DbType.Sqlite,

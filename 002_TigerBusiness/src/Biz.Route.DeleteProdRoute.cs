@@ -239,7 +239,7 @@ public partial class Biz
             {
                 // Any exception is caught and logged into the result, so Data stays null on
                 // failure.
-                result.Data = await Db.GetWoRouteData(workorder);
+                result = await GetWoRouteDataAsync(workorder);
             }
             catch (Exception ex)
             {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Security.Cryptography;
-using Autofac.Extras.DynamicProxy;
 using Tiger.IBusiness;
 using Rhea.Common;
 using Tiger.Model;
@@ -80,7 +79,7 @@ namespace Tiger.Business
             /// Saves a drawn route by inserting only the operations and actions not yet stored
             /// under route.ID. Rows that already exist are left as they are.
             /// </summary>
-            public async Task<ApiAction> UpdateGraph(RouteData routeData)
+            public async Task<ApiAction> SaveRouteData(RouteData routeData)
             {
                 ApiAction action = new ApiAction();
                 try

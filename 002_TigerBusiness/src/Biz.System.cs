@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Security.Cryptography;
-using Autofac.Extras.DynamicProxy;
 using Newtonsoft.Json;
 using Tiger.IBusiness;
 using Rhea.Common;
@@ -14,13 +13,39 @@ namespace Tiger.Business
 {
     public partial class Biz
     {
+        /// <summary>
+        /// The message of the last error met while building a menu tree.
+        /// </summary>
+        public string LastError { get; set; }
+
+        /// <summary>
+        /// The menus under funcCode that the user may see, each with its children: the same build
+        /// as getMenuList, one level down.
+        /// </summary>
+        private async Task<List<MenuItem>> GetChildrenMenus(string userid, string funcCode, string granFlag)
+        {
+            return JsonConvert.DeserializeObject<List<MenuItem>>(await getMenuList(userid, funcCode));
+        }
+
+        /// <summary>
+        /// True when one of the user's groups holds a role whose role-menu rows hold this menu
+        /// (SYS_ROLE_MENU.FUNC_CODE keeps the menu's ID, as SaveMenu and SaveRole store it).
+        /// </summary>
+        private static bool SecurityCheck(SYS_MENU menu, string userid)
+        {
+            var users = Db.Queryable<SYS_USER>().Where(u => u.USER_ID == userid).ToList().Select(u => u.ID).ToList();
+            var groups = Db.Queryable<SYS_USERINGROUP>().Where(g => users.Contains(g.USER_ID)).ToList().Select(g => g.USERGROUP_CODE).ToList();
+            var roles = Db.Queryable<SYS_USERGROUP_ROLE>().Where(r => groups.Contains(r.USERGROUP_CODE)).ToList().Select(r => r.ROLE_CODE).ToList();
+            return Db.Queryable<SYS_ROLE_MENU>().Any(m => m.FUNC_CODE == menu.ID && roles.Contains(m.ROLE_CODE));
+        }
+
 
         /// <summary>
         /// Builds the menus directly under rootCode, each with its children, as indented JSON. On
         /// an error it returns the menus built so far, possibly an empty array, and keeps the
         /// message in LastError.
         /// </summary>
-        public async Task<string> GetRootMenus(string userid, string rootCode)
+        public async Task<string> getMenuList(string userid, string rootCode)
         {
             List<MenuItem> menus = new List<MenuItem>();
             try

@@ -12,7 +12,7 @@ namespace Tiger.Business
     /// Sundial job operations go through the factory set by SetSchedulerFactory, which must be set
     /// before any other member is called.
     /// </summary>
-    public class InterfaceService : IInterfaceService, Tiger.IBusiness.IDependency
+    public class InterfaceService : Tiger.IBusiness.IDependency
     {
 
         public ISchedulerFactory _schedulerFactory { get; set; }

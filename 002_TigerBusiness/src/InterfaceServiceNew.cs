@@ -39,7 +39,7 @@ namespace Tiger.Business
         /// it. The Period is stored in minutes and converted to milliseconds only for Sundial, so
         /// Period 5 becomes 300000 ms.
         /// </summary>
-        public ApiAction AddJob<TJob>(TJob newEntity, TskJobParam jobParam) where TJob : class, IJob
+        public ApiAction AddJob<TJob>(TJob newEntity, TskJobParam jobParam) where TJob : class, Sundial.IJob
         {
             var rst = new ApiAction();
             //通过TriggerBuilder对象设置作业的执行间隔时间（单位分钟）
@@ -74,7 +74,7 @@ namespace Tiger.Business
         /// The first builder is always given the "_trigger1" id, so triggerBuilders needs at least
         /// one element. Only that first trigger is saved to the database.
         /// </summary>
-        public ApiAction AddJob<TJob>(string jobname, params TriggerBuilder[] triggerBuilders) where TJob : class, IJob
+        public ApiAction AddJob<TJob>(string jobname, params TriggerBuilder[] triggerBuilders) where TJob : class, Sundial.IJob
         {
             var rst = new ApiAction();
 

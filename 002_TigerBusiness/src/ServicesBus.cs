@@ -18,6 +18,7 @@ namespace Tiger.Business
             if (ApiConfig.RunInterface)
             {
                 BizContext.InterfaceService = DI.Resolve<IInterfaceService>();
+                BizContext.InterfaceService.SetSchedulerFactory(schedulerFactory);
                 BizContext.InterfaceService.JobInitialize();
                 ConsoleExt.WriteLine("Start Interface Service..........", ConsoleColor.Yellow);
             }

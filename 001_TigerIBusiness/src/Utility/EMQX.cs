@@ -1,5 +1,4 @@
 using MQTTnet;
-using MQTTnet.Client;
 using MQTTnet.Protocol;
 using Rhea.Common;
 using System;
@@ -24,7 +23,7 @@ namespace Tiger.IBusiness.Utility
         public string Id { get; set; } = Guid.NewGuid().ToString("N");
         public string Tag { get; set; } = "ClientMonitor";
         public string Name { get; set; } = "ClientMonitor";
-        public IMqttClient Client { get; set; } = new MqttFactory().CreateMqttClient();
+        public IMqttClient Client { get; set; } = new MqttClientFactory().CreateMqttClient();
         public int Port { get; set; } = 1883;
         /// <summary>
         /// Combines the machine name with a fresh Guid, so two instances on one host do not share a

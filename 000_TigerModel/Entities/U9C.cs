@@ -1,0 +1,5 @@
+namespace Tiger.Model.Entitys.MES.U9C;
+
+public class BarcodeCreateInput { }
+public class BarcodeCreateByAssignQtyInput { }
+public class RcvRptDocCreateInput { }
