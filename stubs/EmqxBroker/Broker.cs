@@ -1,7 +1,6 @@
 // Stand-in for the EMQX MQTT broker: MQTTnet.Server on 127.0.0.1 plus EMQX's HTTP topics endpoint (GET /api/v5/topics/).
 using System.Net;
 using System.Text;
-using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
