@@ -28,9 +28,9 @@ public class WhileThread {
 
 	public void Stop() {
 		cts?.Cancel();
-		// The monitors sleep minutes to a day between rounds: wake a sleeping loop so it ends now.
-		if (thread != null && (thread.ThreadState & ThreadState.WaitSleepJoin) != 0)
-			thread.Interrupt();
+		// The monitors sleep minutes to a day between rounds: wake the loop so it ends now, or, if it
+		// is still in its round, as soon as it goes to sleep.
+		thread?.Interrupt();
 	}
 }
 
