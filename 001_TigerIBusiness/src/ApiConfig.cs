@@ -66,10 +66,10 @@ namespace Tiger.IBusiness
 		}
 
 		/// <summary>
-		/// Falls back to the Upgrade folder under the base directory and always appends a
-		/// backslash, e.g. "D:\app\Upgrade\".
+		/// Falls back to the Upgrade folder under the base directory and always appends the
+		/// directory separator, e.g. "D:\app\Upgrade\".
 		/// </summary>
-		public static string UpgradePath => ((string.IsNullOrEmpty(Configuration["Upgrade:Path"]) ? (AppDomain.CurrentDomain.BaseDirectory + "Upgrade") : Configuration["Upgrade:Path"]) ?? "") + "\\";
+		public static string UpgradePath => ((string.IsNullOrEmpty(Configuration["Upgrade:Path"]) ? (AppDomain.CurrentDomain.BaseDirectory + "Upgrade") : Configuration["Upgrade:Path"]) ?? "") + System.IO.Path.DirectorySeparatorChar;
 		public static bool IsOpenCache
 		{
 			get
