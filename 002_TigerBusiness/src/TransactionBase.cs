@@ -54,12 +54,12 @@ namespace Tiger.Business
 
         public virtual void SaveHistory()
         {
-            var directory = new System.IO.DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory + "\\Logs\\Transaction");
+            var directory = new System.IO.DirectoryInfo(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Logs", "Transaction"));
             if (!directory.Exists)
             {
                 directory.Create();
             }
-            var fileinfo = new System.IO.FileInfo($"{directory.FullName}\\{this.TransID}.log");
+            var fileinfo = new System.IO.FileInfo(System.IO.Path.Combine(directory.FullName, $"{this.TransID}.log"));
             // Each save appends one brace-wrapped record to TransID.log. Saving twice leaves two
             // records in the file rather than a single JSON document.
             System.IO.File.AppendAllText(fileinfo.FullName, "{");
