@@ -237,8 +237,8 @@ public partial class Biz
             ApiAction<WoRouteData> result = new ApiAction<WoRouteData>();
             try
             {
-                // Any exception is caught and logged into the result, so Data stays null on
-                // failure.
+                // GetWoRouteDataAsync reports an empty argument, a missing route and its own
+                // exceptions in the result it returns.
                 result = await GetWoRouteDataAsync(workorder);
             }
             catch (Exception ex)
