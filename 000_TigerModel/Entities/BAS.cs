@@ -20,7 +20,9 @@ public class BAS_CODE_RULE : DbEntity {
 
 /// <summary>One part of a code rule.</summary>
 public class BAS_CODE_DTL : DbEntity {
-	public enum DATA_TYPEs { String, Enum, Number, Date, Time, SerialNumber, ColumnTables, EditComboBox, DB, SN = SerialNumber }
+	/// <summary>DB names the ColumnTables part: Generate checks its arguments with CheckDB (which acts on DB
+	/// parts only) and keys serials by them, and Verify checks DB parts against CHECK_TABLE.</summary>
+	public enum DATA_TYPEs { String, Enum, Number, Date, Time, SerialNumber, ColumnTables, EditComboBox, SN = SerialNumber, DB = ColumnTables }
 	public enum SERIAL_RESETs { ByNone, ByDay, ByWeek, ByMonth, ByYear, ByMax }
 	public string RULE_ID { get; set; }
 	public int RULE_SEQ { get; set; }
