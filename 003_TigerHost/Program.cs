@@ -46,6 +46,7 @@ public static class Program {
 
 	public static void Stop(IContainer container) {
 		container.Resolve<IServicesBus>().StopServices();
+		(BizContext.InterfaceService as InterfaceServiceNew)?.Stop(); // the FluentScheduler jobs JobInitialize started; StopServices leaves them
 		Scheduler.Dispose();
 		MQTTHelper.Stop();
 		container.Resolve<IMonitorBus>().StopMonitors();
