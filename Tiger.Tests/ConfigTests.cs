@@ -39,7 +39,7 @@ public class ConfigTests(HostFixture host) {
 				["StartUpSetting:UseUrls:0"] = "http://*:9520", ["StartUpSetting:UseUrls:1"] = "http://*:9510",
 				["RunInterface"] = "True", ["IsTestServer"] = "TRUE", ["DefaultLanguage"] = "en-US" });
 			Assert.Equal(["a", "b", " b"], ApiConfig.AllowUrl);
-			Assert.Equal("/up\\", ApiConfig.UpgradePath);
+			Assert.Equal("/up" + Path.DirectorySeparatorChar, ApiConfig.UpgradePath);
 			Assert.Equal(3, ApiConfig.Transaction_TimeoutHours);
 			Assert.Equal(90, ApiConfig.Client_TimeoutMinutes);
 			Assert.True(ApiConfig.IsTestVersion && ApiConfig.IsDevVersion && ApiConfig.RunInterface && ApiConfig.IsTestServer);
@@ -47,7 +47,7 @@ public class ConfigTests(HostFixture host) {
 			Assert.Equal("Wrong user name or password", Biz.T("SYS.Login.errMsg401"));
 
 			Init(new() { ["StartUpSetting:UseUrls:0"] = "http://*:9527", ["RunInterface"] = "yes" });
-			Assert.Equal(AppDomain.CurrentDomain.BaseDirectory + "Upgrade\\", ApiConfig.UpgradePath);
+			Assert.Equal(AppDomain.CurrentDomain.BaseDirectory + "Upgrade" + Path.DirectorySeparatorChar, ApiConfig.UpgradePath);
 			Assert.Equal(12, ApiConfig.Transaction_TimeoutHours);
 			Assert.Equal(60, ApiConfig.Client_TimeoutMinutes);
 			Assert.True(ApiConfig.IsOldVersion);

@@ -116,7 +116,7 @@ public class MonitorTests(HostFixture host) {
 		bus.StopMonitors();
 		Until(() => Running() == 0);
 		bus.StartMonitors();
-		Assert.Equal(3, Running());
+		Until(() => Running() == 3); // a new thread takes its name once it runs
 	}
 
 	[Fact]

@@ -61,6 +61,7 @@ public class MqttTests(HostFixture host) : IAsyncLifetime {
 		var mq = Emqx();
 		mq.Connect();
 		await broker.StopAsync();
+		SpinWait.SpinUntil(() => !mq.Client.IsConnected, 5000); // the client sees the broker go
 		Assert.False(await mq.SendAsync("tiger/x", "lost", MqttQualityOfServiceLevel.AtMostOnce));
 		Assert.False(mq.Send("tiger/x", new MQTTMessage()));
 	}
