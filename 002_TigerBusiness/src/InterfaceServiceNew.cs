@@ -85,10 +85,13 @@ namespace Tiger.Business
             Trigger trigger = GetJob(jobname).GetTrigger(jobname + "_trigger1");
 
             TSK_JOB entity = ReturnDetail(jobname);
+            entity.JobType = typeof(TJob).Name;
+            entity.JobName = jobname;
             entity.TriggersWithGhost = new List<TSK_TRIG>()
             {
                 JsonConvert.DeserializeObject<TSK_TRIG>(JsonConvert.SerializeObject(trigger))
             };
+            entity.Triggers[0].Args = (Convert.ToInt64(trigger.Args) / 60000).ToString();
 
             rst = SaveJob(entity);
             rst.Data = entity;
@@ -370,6 +373,7 @@ namespace Tiger.Business
                     {
                         rst.IsSuccessed = false;
                         rst.LocaleMsg = new Locale("相同的类名不能有不同的任务名或者相同的任务名不能有不同的类名");
+                        JobManager.RemoveJob(jobParam.JobName);
                         return rst;
                     }
                     //如果作业已经存在则更新作业 防止一个类执行多个方法时ID被多次重置
