@@ -166,6 +166,7 @@ public class JobTests {
 		};
 		for (int i = 0; i < cases.Length; i++) Store("u" + i, "FJob", cases[i].args);
 		var runs = 0;
+		ThreadPool.SetMinThreads(16, 16); // overlapping runs need free pool threads at once
 		FJob.Run = () => { Interlocked.Increment(ref runs); Thread.Sleep(1500); };
 		Store("nr", "FJob", new TrigArgs { runType = TrigArgs.RunType.Every, Type = Millisecond, ToRunEvery = 100, NonReentrant = "Y" });
 		now = DateTime.Now;
