@@ -111,7 +111,10 @@ public class MonitorTests(HostFixture host) {
 	[Fact]
 	public void MonitorThreadsStartAndStop() {
 		// Loop threads carry their action's name (15 characters at most on Linux).
-		static int Running() => Directory.GetDirectories("/proc/self/task").Count(t => File.ReadAllText(t + "/comm").Trim() is "DbMonitoring" or "ClientMonitorin" or "TransactionMoni");
+		static int Running() => Directory.GetDirectories("/proc/self/task").Count(t => {
+			try { return File.ReadAllText(t + "/comm").Trim() is "DbMonitoring" or "ClientMonitorin" or "TransactionMoni"; }
+			catch (IOException) { return false; } // the thread ended while the list was read
+		});
 		var bus = host.Resolve<IMonitorBus>();
 		bus.StopMonitors();
 		Until(() => Running() == 0);
