@@ -283,14 +283,9 @@ public class DayUnit {
 	}
 }
 
-public class WeekUnit {
-	readonly Schedule s;
-	internal WeekUnit(Schedule schedule) => s = schedule;
-
-	public void At(int hours, int minutes) {
-		s.Aligned = true;
-		s.Align = t => TimeUnit.DayAt(t, hours, minutes);
-	}
+/// <summary>A week's run is at the same time of day as a day's.</summary>
+public class WeekUnit : DayUnit {
+	internal WeekUnit(Schedule schedule) : base(schedule) { }
 }
 
 public class WeekdayUnit {
