@@ -18,12 +18,6 @@ public class StartJob : ITJob {
 [Collection("host")]
 public class StartTests(HostFixture host) {
 	[Fact]
-	public void StartRunsMonitorsAndServices() {
-		Assert.NotNull(BizContext.InterfaceService);
-		Assert.NotNull(host.Resolve<IBiz>().DB());
-	}
-
-	[Fact]
 	public async Task StartLoadsCachesRunsMonitorsAndJobsAndStopStopsThem() {
 		HostFixture.Clear("BAS_CODE_DTL", "BAS_CODE_RULE", "SYS_PARAM", "SYS_PARAMGROUP", "TSK_TRIG", "TSK_JOB");
 		var rule = new BAS_CODE_RULE { RULE_CODE = "R1" };
