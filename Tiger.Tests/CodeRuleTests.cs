@@ -108,10 +108,14 @@ public class CodeRuleTests {
 		Biz.Db.Ado.ExecuteCommand("UPDATE BAS_CODE_DTL SET SERIAL_RESET = 1");
 		Biz.Db.Ado.ExecuteCommand("UPDATE BAS_CODE_GEN SET SERIAL_DATE = NOW() - INTERVAL 1 DAY WHERE SERIAL_KEY = 'I02'");
 		Assert.Equal(["I015", "I023"], new[] { "I01", "I02" }.Select(Gen));
+		// by month: the same month of another year is another month
+		Biz.Db.Ado.ExecuteCommand("UPDATE BAS_CODE_DTL SET SERIAL_RESET = 3");
+		Biz.Db.Ado.ExecuteCommand("UPDATE BAS_CODE_GEN SET SERIAL_DATE = NOW() - INTERVAL 1 YEAR WHERE SERIAL_KEY = 'I02'");
+		Assert.Equal(["I016", "I023"], new[] { "I01", "I02" }.Select(Gen));
 		Biz.Db.Ado.ExecuteCommand("UPDATE BAS_CODE_GEN SET SERIAL_VALUE = 6");
 		var ret = cache.Generate("G", "I01");
 		Assert.Equal(Biz.L("BAS.CodeRule.GenerateException", "G", "I01").Default(), ret.Message);
-		Assert.Equal(7, Rows<BAS_CODE_HIS>());
+		Assert.Equal(9, Rows<BAS_CODE_HIS>());
 	}
 
 	[Fact]

@@ -159,6 +159,15 @@ public class DataAccessTests {
 		Assert.Equal("B:,C:", Rows());
 		Assert.True((await db.AddAfterDeleteAsync(new QueryAble<BAS_ITEM> { Items = [Item("D")] })).IsSuccessed);
 		Assert.Equal("D:", Rows());
+		// on its own database: one that refuses the login leaves Main as it is
+		var refused = host.Configuration["Databases:Main:ConnectionString"]!.Replace("Pwd=tiger", "Pwd=wrong");
+		Biz.DataSource.Add(new Database { Name = "Other", Type = DbType.MySql, ConnectionString = refused });
+		try {
+			Assert.False((await host.Resolve<IBiz>().DbBase("Other").AddAfterDeleteAsync(new QueryAble<BAS_ITEM> { Items = [Item("E")] })).IsSuccessed);
+		} finally {
+			Biz.DataSource.Remove("Other");
+		}
+		Assert.Equal("D:", Rows());
 	}
 
 	[Fact]
@@ -166,7 +175,7 @@ public class DataAccessTests {
 		Seed(Item("A", route: "a"), Item("B", route: "b"));
 		// The delete ran before the failing insert: both are rolled back.
 		var replace = await db.AddAfterDeleteAsync(new QueryAble<BAS_ITEM> { Items = [Item("C"), Item("C")] });
-		Assert.False(replace.IsSuccessed);
+		Assert.Equal((false, "作业保存到数据库异常"), (replace.IsSuccessed, replace.Message));
 		Assert.Equal("A:a,B:b", Rows());
 		Assert.False((await db.AddListAsync([Item("D"), Item("A")])).IsSuccessed);
 		Assert.False((await db.UpdateAsync([Item("A", route: "new"), Item("B", route: new string('x', 101))])).IsSuccessed);
@@ -176,7 +185,8 @@ public class DataAccessTests {
 		Assert.False((await db.QueryAsync(new BAS_ITEM(), "NO_SUCH_COLUMN=1")).IsSuccessed);
 		Assert.False((await db.DeleteAsync(new BAS_ITEM(), "NO_SUCH_COLUMN=1")).IsSuccessed);
 		Assert.False((await db.CountByAuthAsync(new BAS_ITEM(), "NO_SUCH_COLUMN=1", new AuthOption())).IsSuccessed);
-		Assert.False((await db.ExecuteSqlCommandAsync("UPDATE NO_SUCH_TABLE SET X=@x", new SugarParameter("@x", 1))).IsSuccessed);
+		var execute = await db.ExecuteSqlCommandAsync("UPDATE NO_SUCH_TABLE SET X=@x", new SugarParameter("@x", 1));
+		Assert.Equal((false, "Execute command exception"), (execute.IsSuccessed, execute.Message[..25]));
 		Assert.Equal("A:a,B:b", Rows());
 	}
 }

@@ -73,7 +73,7 @@ public class JobTests {
 		Svc.RemoveJob("sa");
 		Assert.False(Svc.AddJob(new SJob(), new TskJobParam { JobName = "sa", Period = 1 }).IsSuccessed);
 		Assert.Equal(1, Biz.Db.Queryable<TSK_JOB>().Count());
-		Svc.RemoveJob("sa");
+		Assert.Null(Svc.GetJob("sa"));
 	}
 
 	[Fact]
@@ -86,6 +86,8 @@ public class JobTests {
 		Assert.Equal("120000", Live("sb").Args);
 		Svc.RemoveJob("sb");
 		Svc.RemoveJob("sb2");
+		Assert.False(Svc.AddJob<SJob>("sb", Triggers.Period(60000)).IsSuccessed); // stored already: refused and not scheduled
+		Assert.Null(Svc.GetJob("sb"));
 	}
 
 	[Fact]

@@ -99,8 +99,9 @@ public class MonitorTests(HostFixture host) {
 	[Fact]
 	public void TransactionScanClosesFinishedAndIdle() {
 		BizContext.TransactionDic.Clear();
-		var busy = new Trans { LastActionTime = DateTime.Now };
-		foreach (var t in new[] { busy, new Trans { IsFinished = true, LastActionTime = DateTime.Now },
+		var busy = new Trans();
+		BizContext.NewTransaction(Ctx(7000), busy, false);
+		foreach (var t in new[] { new Trans { IsFinished = true, LastActionTime = DateTime.Now },
 			new Trans { LastActionTime = DateTime.Now.AddHours(-ApiConfig.Transaction_TimeoutHours - 1) } })
 			BizContext.TransactionDic.Add(t.TransID, t);
 		Rescan();

@@ -104,13 +104,15 @@ public class SystemTests {
 	}
 
 	[Theory]
-	[InlineData("1", "O2,O1(O11)")]
-	[InlineData("", "O2,O1(O11,O12),O3")]
-	public async Task GetOrgTreeListBuildsTheTreeFromRootsByStatus(string status, string tree) {
+	[InlineData("1", "", "O2,O1(O11)")]
+	[InlineData("", "", "O2,O1(O11,O12),O3")]
+	[InlineData("", "O1", "O1(O11,O12)")]
+	[InlineData("", "O9", "O2,O1(O11,O12),O3")]
+	public async Task GetOrgTreeListBuildsTheTreeFromRootsByStatus(string status, string name, string tree) {
 		HostFixture.Clear("SYS_ORGANIZATION");
 		Biz.Db.Insertable(new List<SYS_ORGANIZATION> { Org("O1", "", 2, 1), Org("O2", null, 1, 1), Org("O11", "O1", 1, 1), Org("O12", "O1", 2, 0), Org("O3", "", 3, 0) }).ExecuteCommand();
 		string Tree(List<OrgItem> items) => string.Join(",", items.Select(o => o.deptCode + (o.children!.Count > 0 ? $"({Tree(o.children)})" : "")));
-		Assert.Equal(tree, Tree(JsonConvert.DeserializeObject<List<OrgItem>>(await sys.getOrgTreeList("", status))!));
+		Assert.Equal(tree, Tree(JsonConvert.DeserializeObject<List<OrgItem>>(await sys.getOrgTreeList(name, status))!));
 	}
 
 	static SYS_ORGANIZATION Org(string code, string? parent, int seq, int status) => new() { ORG_CODE = code, ORG_NAME = code, PARENT = parent!, SEQ_NO = seq, STATUS = status };
@@ -122,6 +124,7 @@ public class SystemTests {
 		var items = JsonConvert.DeserializeObject<List<OrgItem>>(await sys.getProdTreeList(""))!;
 		Assert.Equal(["F1", "F2"], items.Select(i => i.deptCode!).Order());
 		Assert.Equal("0::0,1::0", string.Join(",", items.Select(i => $"{i.orderNo}:{i.PARENT}:{i.children!.Count}")));
+		Assert.Equal("F2", JsonConvert.DeserializeObject<List<OrgItem>>(await sys.getProdTreeList("F2"))!.Single().deptCode);
 	}
 
 	// A fresh parameter cache (the host restarted with none stored), then P1 {a} and P2 {a, b}.

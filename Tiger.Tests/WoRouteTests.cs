@@ -111,7 +111,7 @@ public class WoRouteTests {
 		wo.ROUTE_STATUS = 0;
 		Add(wo);
 		Assert.Equal(ok, (await R.ProdRouteToWo(new() { wo = "WO1", rotCode = "R2" })).IsSuccessed);
-		Assert.Equal(ok ? 1 : 0, TheWo.ROUTE_STATUS);
+		Assert.Equal(ok ? (1, "R2") : (0, "R1"), (TheWo.ROUTE_STATUS, TheWo.ROUTE_CODE));
 		Assert.False((await R.ProdRouteToWo(new() { wo = "WO9" })).IsSuccessed);
 	}
 

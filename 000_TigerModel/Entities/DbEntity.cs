@@ -11,4 +11,9 @@ public abstract class DbEntity {
 	public DateTime CREATE_TIME { get; set; } = DateTime.Now;
 	public string UPDATE_USER { get; set; }
 	public DateTime UPDATE_TIME { get; set; } = DateTime.Now;
+	/// <summary>How IImportExcel.ValidateTableImport marks a row to import, and why.</summary>
+	[SugarColumn(IsIgnore = true)]
+	public string VALIDATION_TYPE { get; set; }
+	[SugarColumn(IsIgnore = true)]
+	public string VALIDATION_RESULT { get; set; }
 }

@@ -230,33 +230,27 @@ namespace Tiger.Business
             var items = await Db.Queryable<Tiger.Model.SYS_ORGANIZATION>()
                 .WhereIF(!string.IsNullOrEmpty(status), q => q.STATUS == Convert.ToInt32(status))
                 .OrderBy(x => x.SEQ_NO).Distinct().ToListAsync();
-            if (func == null)
+            // A found organisation is the tree's only root; otherwise the roots are the rows without a parent.
+            var entities = items.OrderBy(x => x.SEQ_NO).ToList().FindAll(t => func == null ? string.IsNullOrEmpty(t.PARENT) : t.ID == func.ID).ToList();
+            foreach (var item in entities)
             {
-                var entities = items.OrderBy(x => x.SEQ_NO).ToList().FindAll(t => string.IsNullOrEmpty(t.PARENT)).ToList();
-                foreach (var item in entities)
-                {
-                    OrgItem deptItem = new OrgItem();
-                    deptItem.id = item.ID;
-                    deptItem.deptCode = item.ORG_CODE;
-                    deptItem.deptName = item.ORG_NAME;
-                    deptItem.PARENT = item.PARENT;
-                    // For example, a row created at 9:05:03 on the morning of the 3rd of July 2023
-                    // shows as "2023-07-03 09:05:03".
-                    deptItem.createTime = item.CREATE_TIME.ToString("yyyy-MM-dd HH:mm:ss");
-                    deptItem.status = item.STATUS;
-                    deptItem.remark = item.REMARK;
-                    deptItem.orderNo = item.SEQ_NO;
-                    // Children start as an empty list, so a leaf serializes as [] and not as a
-                    // missing field.
-                    deptItem.children = new List<OrgItem>();
-                    deptItem.DefaultApi = item.DEFAULTAPI;
-                    GetOrgItem(items, item.ORG_CODE, ref deptItem);
-                    data.Add(deptItem);
-                }
-            }
-            else
-            {
-
+                OrgItem deptItem = new OrgItem();
+                deptItem.id = item.ID;
+                deptItem.deptCode = item.ORG_CODE;
+                deptItem.deptName = item.ORG_NAME;
+                deptItem.PARENT = item.PARENT;
+                // For example, a row created at 9:05:03 on the morning of the 3rd of July 2023
+                // shows as "2023-07-03 09:05:03".
+                deptItem.createTime = item.CREATE_TIME.ToString("yyyy-MM-dd HH:mm:ss");
+                deptItem.status = item.STATUS;
+                deptItem.remark = item.REMARK;
+                deptItem.orderNo = item.SEQ_NO;
+                // Children start as an empty list, so a leaf serializes as [] and not as a
+                // missing field.
+                deptItem.children = new List<OrgItem>();
+                deptItem.DefaultApi = item.DEFAULTAPI;
+                GetOrgItem(items, item.ORG_CODE, ref deptItem);
+                data.Add(deptItem);
             }
 
             // Null fields are left out of the JSON entirely.
@@ -305,30 +299,24 @@ namespace Tiger.Business
             if (!string.IsNullOrEmpty(prodName))
                 func = Db.Queryable<Tiger.Model.MES_FACTORY>().Where(x => x.FTY_CODE == prodName).First();
             var items = await Db.Queryable<Tiger.Model.MES_FACTORY>().Distinct().ToListAsync();
-            if (func == null)
+            // A found factory is listed alone.
+            int i = 0;
+            foreach (var item in items.FindAll(t => func == null || t.ID == func.ID))
             {
-                int i = 0;
-                foreach (var item in items)
-                {
-                    OrgItem deptItem = new OrgItem();
-                    deptItem.id = item.ID;
-                    deptItem.deptCode = item.FTY_CODE;
-                    deptItem.deptName = item.FTY_NAME;
-                    deptItem.PARENT = "";
-                    deptItem.createTime = item.CREATE_TIME.ToString("yyyy-MM-dd HH:mm:ss");
-                    deptItem.status = 0;
-                    deptItem.remark = item.REMARK;
-                    // orderNo is just the position in the query result: 0, 1, 2 and so on. It is
-                    // not taken from a stored value.
-                    deptItem.orderNo = i++;
-                    deptItem.children = new List<OrgItem>();
-                    deptItem.DefaultApi = "";
-                    data.Add(deptItem);
-                }
-            }
-            else
-            {
-
+                OrgItem deptItem = new OrgItem();
+                deptItem.id = item.ID;
+                deptItem.deptCode = item.FTY_CODE;
+                deptItem.deptName = item.FTY_NAME;
+                deptItem.PARENT = "";
+                deptItem.createTime = item.CREATE_TIME.ToString("yyyy-MM-dd HH:mm:ss");
+                deptItem.status = 0;
+                deptItem.remark = item.REMARK;
+                // orderNo is just the position in the query result: 0, 1, 2 and so on. It is
+                // not taken from a stored value.
+                deptItem.orderNo = i++;
+                deptItem.children = new List<OrgItem>();
+                deptItem.DefaultApi = "";
+                data.Add(deptItem);
             }
 
             var jsonSetting = new JsonSerializerSettings

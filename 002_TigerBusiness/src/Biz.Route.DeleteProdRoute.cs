@@ -452,15 +452,13 @@ public partial class Biz
                     return result;
                 }
 
-                // ROUTE_STATUS = 1 marks the order as following the product route. ROUTE_CODE is
-                // set on the entity but is left out of UpdateColumns, so only ROUTE_STATUS and the
-                // update user and time reach the database.
+                // ROUTE_STATUS = 1 marks the order as following the product route ROUTE_CODE.
                 wo.ROUTE_STATUS = 1;
                 wo.ROUTE_CODE = input.rotCode;
                 var db = Db;
                 var dbTran = db.UseTran(() =>
                 {
-                    db.Updateable(wo, input.userId).UpdateColumns(x => new { x.ROUTE_STATUS, x.UPDATE_USER, x.UPDATE_TIME }).ExecuteCommand();
+                    db.Updateable(wo, input.userId).UpdateColumns(x => new { x.ROUTE_STATUS, x.ROUTE_CODE, x.UPDATE_USER, x.UPDATE_TIME }).ExecuteCommand();
                 });
                 if (!dbTran.IsSuccess)
                 {

@@ -36,6 +36,7 @@ namespace Tiger.Business
         {
             trans.RemoteAddress = $"[{context.Connection.RemoteIpAddress}]:{context.Connection.RemotePort}";
             trans.ApiHost = context.Request.Host.ToString();
+            trans.LastActionTime = DateTime.Now;
             //删除相同客户端相同类型的未完成事务，操作完成后手动删除!
             if (IsUniqueInSameClient)
             {

@@ -608,7 +608,7 @@ public class DbBase : Rhea.Common.DbBase, IDbBase
     }
     catch (Exception ex)
     {
-      action.CatchExceptionWithLog(ex, $"Execute command success(SQL:{sqlcmd}, Params:{ Db.Utilities.SerializeObject(parameters) })");
+      action.CatchExceptionWithLog(ex, $"Execute command exception(SQL:{sqlcmd}, Params:{ Db.Utilities.SerializeObject(parameters) })");
     }
     return action;
   }
@@ -623,7 +623,7 @@ public class DbBase : Rhea.Common.DbBase, IDbBase
     }
     catch (Exception ex)
     {
-      action.CatchExceptionWithLog(ex, $"Execute command success(SQL:{sqlcmd}, Params:{ Db.Utilities.SerializeObject(parameters.ToDictionary(it => it.ParameterName, it => it.Value)) })");
+      action.CatchExceptionWithLog(ex, $"Execute command exception(SQL:{sqlcmd}, Params:{ Db.Utilities.SerializeObject(parameters.ToDictionary(it => it.ParameterName, it => it.Value)) })");
     }
     return action;
   }
@@ -644,7 +644,7 @@ public class DbBase : Rhea.Common.DbBase, IDbBase
     }
     catch (Exception ex)
     {
-      action.CatchExceptionWithLog(ex, $"Execute command success(SQL:{sqlcmd}, Params:{ Db.Utilities.SerializeObject(parameters.ToDictionary(it => it.ParameterName, it => it.Value)) })");
+      action.CatchExceptionWithLog(ex, $"Execute command exception(SQL:{sqlcmd}, Params:{ Db.Utilities.SerializeObject(parameters.ToDictionary(it => it.ParameterName, it => it.Value)) })");
     }
     return action;
   }
@@ -655,17 +655,17 @@ public class DbBase : Rhea.Common.DbBase, IDbBase
     ApiAction action = new ApiAction();
     try
     {
-      var db = Biz.Db;
+      var db = Db;
       var dbTran = db.UseTran(() =>
       {
         var dbres = string.IsNullOrEmpty(query.where) ? db.Deleteable<T>().ExecuteCommand() : db.Deleteable<T>().Where(query.where).ExecuteCommand();
         if (query.Items.Count > 0) { db.Insertable<T>(query.Items).ExecuteCommand(); }
       });
+      action.Message = $"Delete {typeof(T).Name} entity by where and add list in database success";
       if (!dbTran.IsSuccess)
       {
         action.GetResponse().CatchExceptionWithLog(dbTran.ErrorException, "作业保存到数据库异常");
       }
-      action.Message = $"Delete {typeof(T).Name} entity by where and add list in database success";
     }
     catch (Exception ex)
     {

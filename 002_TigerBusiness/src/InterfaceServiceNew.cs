@@ -66,6 +66,7 @@ namespace Tiger.Business
             // AddJobFromDB and UpdateJob read back.
             entity.Triggers[0].Args = jobParam.Period.ToString();
             rst = SaveJob(entity);
+            if (!rst.IsSuccessed) RemoveJob(jobParam.JobName);
             rst.Data = entity;
             return rst;
         }
@@ -94,6 +95,7 @@ namespace Tiger.Business
             entity.Triggers[0].Args = (Convert.ToInt64(trigger.Args) / 60000).ToString();
 
             rst = SaveJob(entity);
+            if (!rst.IsSuccessed) RemoveJob(jobname);
             rst.Data = entity;
             return rst;
         }

@@ -58,7 +58,7 @@ namespace Tiger.Business
             try
             {
                 // Finished transactions are closed regardless of age. Idle time counts from
-                // LastActionTime, which AddHistory refreshes.
+                // LastActionTime, which NewTransaction sets and AddHistory refreshes.
                 var timeoutKeys = BizContext.TransactionDic.Where(q => (DateTime.Now - q.Value.LastActionTime).TotalHours > ApiConfig.Transaction_TimeoutHours || q.Value.IsFinished).Select(q => q.Key);
                 if (timeoutKeys.Count() > 0)
                 {

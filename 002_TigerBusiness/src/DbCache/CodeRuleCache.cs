@@ -240,10 +240,8 @@ public class CodeRuleCache : ICodeRuleCache
                                 sn.SERIAL_DATE = DateTime.Now;
                             }
                             break;
-                        // Only the month number is compared, not the year. A counter last reset in
-                        // the same month of an earlier year does not reset here.
                         case BAS_CODE_DTL.SERIAL_RESETs.ByMonth:
-                            if (sn.SERIAL_DATE.Month != DateTime.Now.Month)
+                            if (sn.SERIAL_DATE.Year != DateTime.Now.Year || sn.SERIAL_DATE.Month != DateTime.Now.Month)
                             {
                                 ret = rule.SERIAL_MIN;
                                 sn.SERIAL_DATE = DateTime.Now;
