@@ -102,6 +102,24 @@ public class WoRouteTests {
 		Assert.Equal((1, 2, "R1"), (TheWo.STATUS, TheWo.ROUTE_STATUS, TheWo.ROUTE_CODE));
 	}
 
+	[Fact]
+	public async Task DeleteWoRouteWithoutAnOrderDeletesByRoute() {
+		Add(WNode("N1"), WNode("N2", "WO2"), WNode("N3", "WO1", "idR2"));
+		Add(new MES_WO_EDGE { WORK_ORDER = "WO1", ROT_ID = "idR1" });
+		Add(new MES_WO_NODE_ACT { WORK_ORDER = "WO1", ROT_ID = "idR1" });
+		Add(new MES_WO_OPER { WORK_ORDER = "WO1", ROT_ID = "idR1" });
+		Add(new MES_WO_ACTION { WORK_ORDER = "WO1", ROT_ID = "idR1" });
+		Assert.True((await R.DeleteWoRoute(new() { wo = "WO9", rotId = "idR1" })).IsSuccessed);
+		Assert.Equal(3, All<MES_WO_NODE>().Count);
+		Assert.Single(All<MES_WO_ACTION>());
+		Assert.True((await R.DeleteWoRoute(new() { rotId = "idR1" })).IsSuccessed);
+		Assert.Equal("N3", Assert.Single(All<MES_WO_NODE>()).ID);
+		Assert.Empty(All<MES_WO_EDGE>());
+		Assert.Empty(All<MES_WO_NODE_ACT>());
+		Assert.Empty(All<MES_WO_OPER>());
+		Assert.Empty(All<MES_WO_ACTION>());
+	}
+
 	[Theory]
 	[InlineData(0, true)]
 	[InlineData(1, true)]
