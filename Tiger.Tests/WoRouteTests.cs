@@ -17,6 +17,19 @@ public class WoRouteTests {
 	static BIZ_MES_WO Wo(int status, string no = "WO1") => new() { ID = "id" + no, ORDER_NO = no, ITEM_CODE = "P1", CUST_CODE = "C1", ROUTE_CODE = "R1", ROUTE_STATUS = 2, STATUS = status };
 	static MES_WO_NODE WNode(string id, string wo = "WO1", string rot = "idR1") => new() { ID = id, WORK_ORDER = wo, ROT_ID = rot, GPH_X = 5, GPH_TEXT = "t" + id };
 	static BIZ_MES_WO TheWo => All<BIZ_MES_WO>().Single();
+	/// <summary>An edge, node action, operation and action of WO1 on route idR1.</summary>
+	static void AddRouteRows() {
+		Add(new MES_WO_EDGE { WORK_ORDER = "WO1", ROT_ID = "idR1" });
+		Add(new MES_WO_NODE_ACT { WORK_ORDER = "WO1", ROT_ID = "idR1" });
+		Add(new MES_WO_OPER { WORK_ORDER = "WO1", ROT_ID = "idR1" });
+		Add(new MES_WO_ACTION { WORK_ORDER = "WO1", ROT_ID = "idR1" });
+	}
+	static void AssertRouteRowsGone() {
+		Assert.Empty(All<MES_WO_EDGE>());
+		Assert.Empty(All<MES_WO_NODE_ACT>());
+		Assert.Empty(All<MES_WO_OPER>());
+		Assert.Empty(All<MES_WO_ACTION>());
+	}
 
 	[Fact]
 	public async Task GetWoRouteDataGivesTheOrdersGraphByIdOrNumber() {
@@ -69,16 +82,10 @@ public class WoRouteTests {
 	public async Task DeleteWoRouteRemovesTheRouteAndResetsTheOrder() {
 		Add(Wo(1));
 		Add(WNode("N1"), WNode("N9", "WO2"));
-		Add(new MES_WO_EDGE { WORK_ORDER = "WO1", ROT_ID = "idR1" });
-		Add(new MES_WO_NODE_ACT { WORK_ORDER = "WO1", ROT_ID = "idR1" });
-		Add(new MES_WO_OPER { WORK_ORDER = "WO1", ROT_ID = "idR1" });
-		Add(new MES_WO_ACTION { WORK_ORDER = "WO1", ROT_ID = "idR1" });
+		AddRouteRows();
 		Assert.True((await R.DeleteWoRoute(new() { wo = "WO1", rotId = "idR1" })).IsSuccessed);
 		Assert.Equal("N9", Assert.Single(All<MES_WO_NODE>()).ID);
-		Assert.Empty(All<MES_WO_EDGE>());
-		Assert.Empty(All<MES_WO_NODE_ACT>());
-		Assert.Empty(All<MES_WO_OPER>());
-		Assert.Empty(All<MES_WO_ACTION>());
+		AssertRouteRowsGone();
 		Assert.Equal((0, 0, ""), (TheWo.STATUS, TheWo.ROUTE_STATUS, TheWo.ROUTE_CODE));
 	}
 
@@ -105,19 +112,13 @@ public class WoRouteTests {
 	[Fact]
 	public async Task DeleteWoRouteWithoutAnOrderDeletesByRoute() {
 		Add(WNode("N1"), WNode("N2", "WO2"), WNode("N3", "WO1", "idR2"));
-		Add(new MES_WO_EDGE { WORK_ORDER = "WO1", ROT_ID = "idR1" });
-		Add(new MES_WO_NODE_ACT { WORK_ORDER = "WO1", ROT_ID = "idR1" });
-		Add(new MES_WO_OPER { WORK_ORDER = "WO1", ROT_ID = "idR1" });
-		Add(new MES_WO_ACTION { WORK_ORDER = "WO1", ROT_ID = "idR1" });
+		AddRouteRows();
 		Assert.True((await R.DeleteWoRoute(new() { wo = "WO9", rotId = "idR1" })).IsSuccessed);
 		Assert.Equal(3, All<MES_WO_NODE>().Count);
 		Assert.Single(All<MES_WO_ACTION>());
 		Assert.True((await R.DeleteWoRoute(new() { rotId = "idR1" })).IsSuccessed);
 		Assert.Equal("N3", Assert.Single(All<MES_WO_NODE>()).ID);
-		Assert.Empty(All<MES_WO_EDGE>());
-		Assert.Empty(All<MES_WO_NODE_ACT>());
-		Assert.Empty(All<MES_WO_OPER>());
-		Assert.Empty(All<MES_WO_ACTION>());
+		AssertRouteRowsGone();
 	}
 
 	[Theory]
