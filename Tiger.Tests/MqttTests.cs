@@ -56,6 +56,31 @@ public class MqttTests(HostFixture host) : IAsyncLifetime {
 	}
 
 	[Fact]
+	public async Task HandlersGetTheirOwnTopicAndATopicIsSubscribedAgainAfterAReconnect() {
+		var mq = Emqx();
+		mq.Connect();
+		var got = new ConcurrentQueue<string>();
+		Assert.True(mq.Subscribe("t/a", e => got.Enqueue("a:" + e.ApplicationMessage.Topic)));
+		Assert.True(mq.Subscribe("t/b", e => got.Enqueue("b:" + e.ApplicationMessage.Topic)));
+		mq.Unsubscribe("t/a");
+		Assert.True(mq.Subscribe("t/a", e => got.Enqueue("c:" + e.ApplicationMessage.Topic)));
+		await mq.SendAsync("t/a", "1", MqttQualityOfServiceLevel.AtLeastOnce);
+		await mq.SendAsync("t/b", "2", MqttQualityOfServiceLevel.AtLeastOnce);
+		MonitorTests.Until(() => got.Count >= 2);
+		Thread.Sleep(300);
+		Assert.Equal(["b:t/b", "c:t/a"], got.Order());
+		// a clean session after a reconnect has no subscriptions: subscribing again renews the topic's
+		await mq.Client.DisconnectAsync();
+		await mq.SendAsync("t/x", "reconnects", MqttQualityOfServiceLevel.AtLeastOnce);
+		got.Clear();
+		Assert.True(mq.Subscribe("t/a", e => got.Enqueue("d")));
+		await mq.SendAsync("t/a", "3", MqttQualityOfServiceLevel.AtLeastOnce);
+		MonitorTests.Until(() => got.Contains("c:t/a"));
+		Assert.DoesNotContain("d", got);
+		mq.Disconnect();
+	}
+
+	[Fact]
 	public async Task SubscribeAndSendFailWithoutBroker() {
 		Assert.False(Emqx().Subscribe("tiger/x", _ => { })); // never connected: nothing to reconnect to
 		var mq = Emqx();

@@ -64,7 +64,7 @@ public sealed class Broker : IAsyncDisposable {
 		await api.StartAsync();
 	}
 
-	// GET /api/v5/topics/ as EMQX v5 answers it: {"data":[{"topic","node"}],"meta":{...}}; Basic auth required.
+	// GET /api/v5/topics/[?topic=...] as EMQX v5 answers it: {"data":[{"topic","node"}],"meta":{...}}; Basic auth required.
 	Task TopicsEndpoint(HttpContext ctx) {
 		var req = ctx.Request;
 		if (req.Method != "GET" || req.Path.Value?.TrimEnd('/') != "/api/v5/topics") {
@@ -79,7 +79,7 @@ public sealed class Broker : IAsyncDisposable {
 			ctx.Response.StatusCode = 401;
 			return ctx.Response.WriteAsJsonAsync(new { code = "BAD_API_KEY_OR_SECRET", message = "Check api_key/api_secret" });
 		}
-		var data = Topics.Select(t => new { topic = t, node = "emqx@127.0.0.1" }).ToList();
+		var data = Topics.Where(t => !req.Query.ContainsKey("topic") || t == req.Query["topic"]).Select(t => new { topic = t, node = "emqx@127.0.0.1" }).ToList();
 		return ctx.Response.WriteAsJsonAsync(new { data, meta = new { page = 1, limit = Math.Max(100, data.Count), hasnext = false, count = data.Count } });
 	}
 

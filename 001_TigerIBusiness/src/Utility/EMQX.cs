@@ -77,6 +77,10 @@ namespace Tiger.IBusiness.Utility
         /// Disconnect uses it to unsubscribe.
         /// </summary>
         List<string> TopicList = new List<string>();
+        /// <summary>
+        /// The message handler Subscribe attached for each tracked topic; Unsubscribe detaches it.
+        /// </summary>
+        Dictionary<string, Func<MqttApplicationMessageReceivedEventArgs, Task>> Handlers = new Dictionary<string, Func<MqttApplicationMessageReceivedEventArgs, Task>>();
 
         /// <summary>
         /// 根据订阅消息服务器配置连接到服务器
@@ -145,6 +149,7 @@ namespace Tiger.IBusiness.Utility
         public void Dispose()
         {
             this.Disconnect();
+            Client.Dispose();
         }
 
         /// <summary>
@@ -155,37 +160,35 @@ namespace Tiger.IBusiness.Utility
         /// <returns></returns>
         public bool Subscribe(string topic, Action<MqttApplicationMessageReceivedEventArgs> onReceive, MqttQualityOfServiceLevel QoS = MqttQualityOfServiceLevel.AtMostOnce)
         {
-            // A topic that is already tracked returns true without subscribing again or adding
-            // another handler.
-            if (TopicList.Contains(topic))
+            try
             {
-                return true;
-            }
-            else
-            {
-                try
-                {
-                    // Reconnects using the options from the last Connect, so Connect must have run
-                    // once before.
-                    if (Client.IsConnected == false)
-                        Client.ReconnectAsync().Wait();
+                // Reconnects using the options from the last Connect, so Connect must have run
+                // once before.
+                if (Client.IsConnected == false)
+                    Client.ReconnectAsync().Wait();
 
-                    Client.SubscribeAsync(topic, QoS).Wait();
-                    // The topic is recorded only after the broker accepts the subscription.
-                    TopicList.Add(topic);
-                    // The handler is attached to the shared client event, so it is invoked for
-                    // messages on every subscribed topic, not just this one.
-                    Client.ApplicationMessageReceivedAsync += e =>
-                    {
-                        onReceive(e);
-                        return Task.CompletedTask;
-                    };
+                // A topic that is already tracked is subscribed again, since a clean-session
+                // reconnect drops it on the broker, but gets no second handler.
+                Client.SubscribeAsync(topic, QoS).Wait();
+                if (TopicList.Contains(topic))
+                {
                     return true;
                 }
-                catch (Exception)
+                // The topic is recorded only after the broker accepts the subscription.
+                TopicList.Add(topic);
+                // The handler is attached to the shared client event, so it passes on only the
+                // messages whose topic matches this topic filter.
+                Client.ApplicationMessageReceivedAsync += Handlers[topic] = e =>
                 {
-                    return false;
-                }
+                    if (MqttTopicFilterComparer.Compare(e.ApplicationMessage.Topic, topic) == MqttTopicFilterCompareResult.IsMatch)
+                        onReceive(e);
+                    return Task.CompletedTask;
+                };
+                return true;
+            }
+            catch (Exception)
+            {
+                return false;
             }
         }
 
@@ -198,6 +201,8 @@ namespace Tiger.IBusiness.Utility
             // The broker call comes first; if it throws, the topic stays in the tracked list.
             Client.UnsubscribeAsync(topic).Wait();
             TopicList.Remove(topic);
+            if (Handlers.Remove(topic, out var handler))
+                Client.ApplicationMessageReceivedAsync -= handler;
         }
 
         /// <summary>
@@ -297,8 +302,8 @@ namespace Tiger.IBusiness.Utility
         }
 
         /// <summary>
-        /// Calls the broker's v5 topics endpoint over plain HTTP on ApiPort and blocks until the
-        /// response arrives.
+        /// Calls the broker's v5 topics endpoint over plain HTTP on ApiPort, for the given topic
+        /// alone when one is given, and blocks until the response arrives.
         /// </summary>
         public HttpResponseMessage GetTopicList(string topic = "")
         {
@@ -306,10 +311,10 @@ namespace Tiger.IBusiness.Utility
             ApiKey = "<EMQX_API_KEY>";
             ApiSecretKey = "<EMQX_API_SECRET>";
 
-            var client = new HttpClient();
+            using var client = new HttpClient();
             client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
             client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", this.ApiCredentials);
-            var url = $"http://{Address}:{ApiPort}/api/v5/topics/";
+            var url = $"http://{Address}:{ApiPort}/api/v5/topics/" + (topic.IsNullOrEmpty() ? "" : "?topic=" + Uri.EscapeDataString(topic));
             var response = client.GetAsync(url).Result;
             return response;
         }
