@@ -72,6 +72,14 @@ public class CodeRuleTests {
 	}
 
 	[Fact]
+	public void VerifyingTwoCodesAtOnceChecksEachCodesOwnParts() {
+		var rule = Rule("V", 0, D(Str, 2), D(DB, 3), D(SN, 4, min: 10, max: 100, step: 5));
+		var wrong = 0;
+		Parallel.For(0, 4000, i => { if (cache.Verify(i % 2 == 0 ? "ABI010040" : "ABI990027", rule).IsSuccessed != (i % 2 == 0)) Interlocked.Increment(ref wrong); });
+		Assert.Equal(0, wrong);
+	}
+
+	[Fact]
 	public void VerifyByPredicateReturnsMatchesByPriority() {
 		Rule("P1", 2, D(Str, 3));
 		Rule("P2", 1, D(Str, 1), D(Number, 2));
@@ -108,6 +116,10 @@ public class CodeRuleTests {
 		Biz.Db.Ado.ExecuteCommand("UPDATE BAS_CODE_DTL SET SERIAL_RESET = 1");
 		Biz.Db.Ado.ExecuteCommand("UPDATE BAS_CODE_GEN SET SERIAL_DATE = NOW() - INTERVAL 1 DAY WHERE SERIAL_KEY = 'I02'");
 		Assert.Equal(["I015", "I023"], new[] { "I01", "I02" }.Select(Gen));
+		// by week (from Sunday): last Saturday is last week, however few days ago
+		Biz.Db.Ado.ExecuteCommand("UPDATE BAS_CODE_DTL SET SERIAL_RESET = 2");
+		Biz.Db.Ado.ExecuteCommand("UPDATE BAS_CODE_GEN SET SERIAL_DATE = NOW() - INTERVAL DAYOFWEEK(NOW()) DAY WHERE SERIAL_KEY = 'I02'");
+		Assert.Equal("I023", Gen("I02"));
 		// by month: the same month of another year is another month
 		Biz.Db.Ado.ExecuteCommand("UPDATE BAS_CODE_DTL SET SERIAL_RESET = 3");
 		Biz.Db.Ado.ExecuteCommand("UPDATE BAS_CODE_GEN SET SERIAL_DATE = NOW() - INTERVAL 1 YEAR WHERE SERIAL_KEY = 'I02'");
@@ -115,7 +127,7 @@ public class CodeRuleTests {
 		Biz.Db.Ado.ExecuteCommand("UPDATE BAS_CODE_GEN SET SERIAL_VALUE = 6");
 		var ret = cache.Generate("G", "I01");
 		Assert.Equal(Biz.L("BAS.CodeRule.GenerateException", "G", "I01").Default(), ret.Message);
-		Assert.Equal(9, Rows<BAS_CODE_HIS>());
+		Assert.Equal(10, Rows<BAS_CODE_HIS>());
 	}
 
 	[Fact]

@@ -33,10 +33,10 @@ public class ImportTests(HostFixture host) {
 	[Fact]
 	public async Task ValidateMarksEachRow() {
 		Clear();
-		var rows = new[] { ("OLD", "R2"), ("NEW", "R2"), ("BAD", null) }.Select(r => new BAS_ITEM { ITEM_CODE = r.Item1, DEFAULT_ROUTE = r.Item2 });
+		var rows = new[] { ("OLD", "R2"), ("NEW", "R2"), ("BAD", null), ("OLD", null) }.Select(r => new BAS_ITEM { ITEM_CODE = r.Item1, DEFAULT_ROUTE = r.Item2 });
 		var input = new ImportValidateInput { EntityJson = JsonConvert.SerializeObject(rows), CheckJson = "[\"ITEM_CODE\",\"DEFAULT_ROUTE\"]", where = "[\"ITEM_CODE\"]" };
 		var ret = await import.ValidateTableImport(new BAS_ITEM(), input);
-		Assert.Equal(["修改", "新增", "数据异常"], ret.Data.Select(q => q.VALIDATION_TYPE));
+		Assert.Equal(["修改", "新增", "数据异常", "数据异常"], ret.Data.Select(q => q.VALIDATION_TYPE));
 		Assert.Single(Biz.Db.Queryable<BAS_ITEM>().ToList());
 	}
 }

@@ -93,6 +93,9 @@ public class JobTests {
 	[Fact]
 	public void UpdateJobChangesPeriodUnlessRunning() {
 		HostFixture.Clear("TSK_JOB", "TSK_TRIG");
+		var first = new InterfaceService();
+		first.SetSchedulerFactory(new Sundial.SchedulerFactory());
+		Assert.All(new[] { Svc.UpdateJob(new TSK_JOB { JobName = "none" }), first.UpdateJob(new TSK_JOB { JobName = "none" }) }, r => Assert.False(r.IsSuccessed)); // not scheduled
 		using var started = new ManualResetEventSlim();
 		using var gate = new ManualResetEventSlim();
 		SJob.Run = (_, _) => Task.Run(() => { started.Set(); gate.Wait(3000); });
@@ -133,11 +136,13 @@ public class JobTests {
 		HostFixture.Clear("TSK_JOB", "TSK_TRIG");
 		Store("fa", "SJob", "2");
 		Store("fb", "SJob", "1", status: 3);
+		Biz.Db.Insertable(new TSK_JOB { JobName = "f0", JobType = "SJob", AssemblyName = "Tiger.Tests" }).ExecuteCommand(); // no trigger: every 3 minutes
 		Svc.AddJobFromDB();
-		Assert.Equal(("120000", TriggerStatus.Ready), (Live("fa").Args, Live("fa").Status));
+		Assert.Equal(("120000", TriggerStatus.Ready, "180000"), (Live("fa").Args, Live("fa").Status, Live("f0").Args));
 		Until(() => Live("fb").Status == TriggerStatus.Pause);
 		Svc.RemoveJob("fa");
 		Svc.RemoveJob("fb");
+		Svc.RemoveJob("f0");
 	}
 
 	[Fact]
@@ -204,6 +209,7 @@ public class JobTests {
 	[Fact]
 	public void AddTskJobSchedulesAndSavesAndRefusesClashes() {
 		Fresh();
+		Biz.Db.Insertable(new TSK_JOB { JobName = "ta", JobType = "FJob" }).ExecuteCommand(); // stored without a trigger: it gets one
 		Assert.True(Svc.AddTskJob(new FJob(), Param("ta", "FJob")).IsSuccessed);
 		Assert.InRange(Sched("ta").Single().NextRun, DateTime.Now.AddMinutes(59), DateTime.Now.AddHours(1));
 		var job = Job("ta");
@@ -271,7 +277,7 @@ public class JobTests {
 	[InlineData(EveryMinute, 2, 120, 120)]
 	[InlineData(EveryDay, 2, 7200, 7200)]
 	[InlineData(EveryWeek, 2, 172800, 172800)]
-	[InlineData(EveryMonday, 1, 604800, 86400)]
+	[InlineData(EveryMonday, 2, 1209600, 1209600)]
 	[InlineData(EverySaturday, 2, 172800, 172800)]
 	[InlineData(EveryMonth, 1, 0, 0)]
 	public void CheckHowToDoDecidesDueAndWindow(TrigArgs.EveryType type, int every, int due, int window) {
@@ -279,6 +285,7 @@ public class JobTests {
 		if (due == 0) due = every * DateTime.DaysInMonth(now.Year, now.Month) * 86400;
 		string f(DateTime t) => t.ToString("yyyy-MM-dd HH:mm:ss");
 		var b = new TigerJobBase { Args = new TrigArgs { Type = type, ToRunEvery = every } };
+		Assert.True(b.CheckHowToDo().result); // a first run, with no LastRunTime, is due
 		b.Trig.LastRunTime = now.AddSeconds(-due * 1.5);
 		var r = b.CheckHowToDo();
 		var last = b.Trig.LastRunTime.Value;

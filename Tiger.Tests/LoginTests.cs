@@ -57,7 +57,7 @@ public class LoginTests {
 		var res = await login.BSLogin(Info(pwd, org, prod));
 		Assert.Equal(error == null, res.IsSuccessed);
 		if (error != null) Assert.Equal((Biz.T(error), 0), (res.Message, Rows<SYS_BS_LOGIN>()));
-		else Assert.Equal(("F1", "Plant 1"), (res.Data.FTY_CODE, res.Data.FTY_NAME));
+		else Assert.Equal(("F1", "Plant 1", null), (res.Data.FTY_CODE, res.Data.FTY_NAME, res.Data.ORG_CODE)); // O2 is not granted
 	}
 
 	[Fact]
@@ -70,11 +70,14 @@ public class LoginTests {
 	}
 
 	[Fact]
-	public async Task BSSwitchOrgCodeChangesTheSession() {
+	public async Task BSSwitchOrgCodeChangesTheSessionToTheUsersOrganisations() {
+		User();
 		var token = await Session();
-		Assert.True((await login.BSSwitchOrgCode(token, "O9", "F9")).IsSuccessed);
+		Assert.True((await login.BSSwitchOrgCode(token, "O1", "F9")).IsSuccessed);
+		var refused = await login.BSSwitchOrgCode(token, "O2", "F1");
+		Assert.Equal((false, Biz.T("SYS.Login.isNotOrgCode")), (refused.IsSuccessed, refused.Message));
 		var s = await login.GetBSLoginInfo(token);
-		Assert.Equal(("O9", "F9"), (s.ORG_CODE, s.FTY_CODE));
+		Assert.Equal(("O1", "F9"), (s.ORG_CODE, s.FTY_CODE));
 	}
 
 	[Fact]
@@ -91,7 +94,7 @@ public class LoginTests {
 		var res = await login.CSLogin(Info("pw", "O9", "F1"));
 		Assert.True(res.IsSuccessed, res.Message);
 		var s = Biz.Db.Queryable<SYS_CS_LOGIN>().Single();
-		Assert.Equal((res.Data.TOKEN, "ann", "F1"), (s.TOKEN, s.USER_ID, s.PROD_CODE));
+		Assert.Equal((res.Data.TOKEN, "ann", "F1", null), (s.TOKEN, s.USER_ID, s.PROD_CODE, s.ORG_CODE));
 		var log = Biz.Db.Queryable<LOG_CS_LOGIN>().Single();
 		Assert.Equal(("ann", "O9"), (log.USER_ID, log.ORG_CODE));
 	}

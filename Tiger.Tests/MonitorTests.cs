@@ -47,6 +47,14 @@ public class MonitorTests(HostFixture host) {
 	}
 
 	[Fact]
+	public void ParallelHeartbeatsListEachClientOnce() {
+		var monitor = host.Resolve<IMonitorBus>().GetClientMonitor();
+		var ids = Enumerable.Range(0, 5000).Select(_ => Guid.NewGuid().ToString("N")).ToList();
+		Parallel.ForEach(ids, id => monitor.Heartbeat(new Client { Id = id, HeartbeatRate = 5 }, "10.0.0.1:1").Wait());
+		Assert.Equal(ids.Order(), MonitorBus.ClientMonitor.OnlineClients.Select(c => c.Id).Where(ids.Contains).Order());
+	}
+
+	[Fact]
 	public void ClientScanDropsOfflineAndSilent() {
 		var monitor = host.Resolve<IMonitorBus>().GetClientMonitor();
 		Client Beat(int rate) => (Client)monitor.Heartbeat(new Client { Id = Guid.NewGuid().ToString("N"), HeartbeatRate = rate }, "10.0.0.1:1").Result.Data;
@@ -71,6 +79,15 @@ public class MonitorTests(HostFixture host) {
 		Assert.Equal(new HashSet<string> { done.TransID, other.TransID, kept.TransID, next.TransID }, BizContext.TransactionDic.Keys.ToHashSet());
 		BizContext.NewTransaction(Ctx(5000), first, false);
 		Assert.Contains(next.TransID, BizContext.TransactionDic.Keys);
+	}
+
+	[Fact]
+	public void ParallelNewTransactionsAreAllRecorded() {
+		BizContext.TransactionDic.Clear();
+		var all = Enumerable.Range(0, 2000).Select(_ => new Trans()).ToList();
+		Parallel.For(0, all.Count, i => BizContext.NewTransaction(Ctx(10000 + i), all[i]));
+		Assert.Equal(all.Select(t => t.TransID).ToHashSet(), BizContext.TransactionDic.Keys.ToHashSet());
+		BizContext.TransactionDic.Clear();
 	}
 
 	[Fact]
@@ -140,9 +157,9 @@ public class MonitorTests(HostFixture host) {
 		var dir = Directory.CreateTempSubdirectory().FullName;
 		var path = Path.Combine(dir, "backup.sh");
 		Assert.Null(await backup.ExcuteBackupBat(path));
-		File.WriteAllText(path, "#!/bin/sh\necho dumped\npwd\n");
+		File.WriteAllText(path, "#!/bin/sh\nhead -c 200000 /dev/zero >&2\necho dumped\npwd\n"); // more errors than a pipe holds
 		File.SetUnixFileMode(path, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
-		Assert.Equal($"dumped\n{dir}\n", (await backup.ExcuteBackupBat(path)).Message);
+		Assert.Equal($"dumped\n{dir}\n", (await Task.Run(() => backup.ExcuteBackupBat(path)).WaitAsync(TimeSpan.FromSeconds(30))).Message);
 	}
 
 	[Fact]

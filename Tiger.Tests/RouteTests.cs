@@ -161,6 +161,7 @@ public class RouteTests {
 		Add(Rot("R1"), Rot("R2"));
 		Add(Oper("idR1"), Oper("idR1", "P2"), Oper("idR2"));
 		Add(PAct("idR1"), PAct("idR1", "P2"), PAct("idR2"));
+		Assert.False((await R.DeleteProdRoute(new() { rotCode = "R9", prodCode = "P1" })).IsSuccessed); // no such route: nothing goes
 		Assert.True((await R.DeleteProdRoute(new() { rotId = "idR1", prodCode = "P1" })).IsSuccessed);
 		Assert.True((await R.DeleteProdRoute(new() { rotCode = "R2", custCode = "C1" })).IsSuccessed);
 		Assert.Equal(["idR1P2C1", "idR2P1"], All<MES_PROD_OPER>().Select(q => q.ROT_ID + q.PROD_CODE + q.CUST_CODE).Order());

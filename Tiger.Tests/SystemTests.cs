@@ -83,6 +83,10 @@ public class SystemTests {
 		Assert.True((await sys.SaveRole(Role(role.ID, ["i3"], null))).IsSuccessed);
 		Assert.Equal("F1:N,i3:N,O1:N,W1:Y", Rights());
 		Assert.Single(Rows<SYS_ROLE>());
+		var noWh = Role(role.ID, ["i4"], null);
+		noWh.Data.wh = null; // a right set that is missing: the save fails and says so
+		Assert.False((await sys.SaveRole(noWh)).IsSuccessed);
+		Assert.Equal("F1:N,i3:N,O1:N,W1:Y", Rights());
 	}
 
 	[Fact]

@@ -104,6 +104,8 @@ public class WoRouteTests {
 		Add(Wo(1));
 		Add(WNode("N1"), WNode("N2", "WO1", "idR2"));
 		Add(Rot("R1"));
+		Assert.False((await R.DeleteWoRoute(new() { wo = "WO1", rotCode = "R9" })).IsSuccessed); // no such route: nothing goes
+		Assert.Equal(2, All<MES_WO_NODE>().Count);
 		Assert.True((await R.DeleteWoRoute(new() { wo = "WO1", rotCode = "R1" })).IsSuccessed);
 		Assert.Equal("N2", Assert.Single(All<MES_WO_NODE>()).ID);
 		Assert.Equal((1, 2, "R1"), (TheWo.STATUS, TheWo.ROUTE_STATUS, TheWo.ROUTE_CODE));
@@ -146,7 +148,10 @@ public class WoRouteTests {
 		Add(Oper("idR1"), Oper("idR1", "P2"));
 		Add(new MES_PROD_ACTION { ROT_ID = "idR1", PROD_CODE = "P1", NODE_ID = "N2", ACT_ID = "A1" });
 		var route = (Biz.Route)R;
-		var res = await route.SetWoProcess(new() { wo = "WO1", rotId = "idR1" });
+		var res = await route.SetWoProcess(new() { wo = "WO1", rotId = "nope" });
+		Assert.Equal((false, 2, 0), (res.IsSuccessed, Convert.ToInt32(res.Data), TheWo.ROUTE_STATUS));
+		Assert.Contains("nope", res.Message);
+		res = await route.SetWoProcess(new() { wo = "WO1", rotId = "idR1" });
 		Assert.True(res.IsSuccessed, res.Message);
 		Assert.Equal(2, TheWo.ROUTE_STATUS);
 		var nodes = All<MES_WO_NODE>();
@@ -157,10 +162,6 @@ public class WoRouteTests {
 		Assert.Equal(edge.TGT_NODE, Assert.Single(All<MES_WO_NODE_ACT>()).NODE_ID);
 		Assert.Equal(edge.SRC_NODE, Assert.Single(All<MES_WO_OPER>()).NODE_ID);
 		Assert.Equal(edge.TGT_NODE, Assert.Single(All<MES_WO_ACTION>()).NODE_ID);
-
-		res = await route.SetWoProcess(new() { wo = "WO1", rotId = "nope" });
-		Assert.Equal((false, 2), (res.IsSuccessed, Convert.ToInt32(res.Data)));
-		Assert.Contains("nope", res.Message);
 	}
 
 	[Fact]

@@ -362,7 +362,7 @@ namespace Tiger.Business
             {
                 var data = action.Data;
                 // data must be non-null, as must its menu, org, wh and fty sets, since they are
-                // read without checks.
+                // read without checks; a missing one fails the save.
                 func = Db.Queryable<Tiger.Model.SYS_ROLE>().Where(x => x.ID == data.ID).First();
                 if (func != null)
                 {
@@ -550,7 +550,7 @@ namespace Tiger.Business
                     return result;
                 }
             }
-            catch (Exception ex) { }
+            catch (Exception ex) { result.CatchExceptionWithLog(ex, "保存角色异常"); }
             return result;
         }
 

@@ -292,8 +292,9 @@ namespace Tiger.Business
                     Rhea.Common.DbClient dbClient = DataSource[fi2.Name].Client;
 
                     // Like InitDictionary, this also refreshes the static _dictionary with each
-                    // row read.
-                    langDT = dbClient.Queryable<object>().AS("Dictionary").ToDataTable();
+                    // row read, under a lock, since requests run it at the same time; the table
+                    // read is this call's own.
+                    var langDT = dbClient.Queryable<object>().AS("Dictionary").ToDataTable();
                     foreach (System.Data.DataRow row in langDT.Rows)
                     {
                         string key = row["Key"].ToString();
@@ -311,13 +312,16 @@ namespace Tiger.Business
                             }
 
                         }
-                        if (_dictionary.ContainsKey(key))
+                        lock (_dictionary)
                         {
-                            _dictionary[key] = items;
-                        }
-                        else
-                        {
-                            _dictionary.Add(key, items);
+                            if (_dictionary.ContainsKey(key))
+                            {
+                                _dictionary[key] = items;
+                            }
+                            else
+                            {
+                                _dictionary.Add(key, items);
+                            }
                         }
 
                         //增加生成的语言Json
@@ -405,9 +409,8 @@ namespace Tiger.Business
                         _dictionary.Add(key, new Dictionary<string, string>());
                     }
                     var items = _dictionary[key];
-                    // The check looks in _dictionary, not in items, so when the language key is
-                    // absent there Add runs and throws if items already holds it.
-                    if (_dictionary.ContainsKey(keys.Last()))
+                    // A language key that items already holds is updated.
+                    if (items.ContainsKey(keys.Last()))
                     {
                         items[keys.Last()] = root.ToString();
                     }

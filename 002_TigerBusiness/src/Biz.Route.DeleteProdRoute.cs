@@ -29,12 +29,18 @@ public partial class Biz
                 else if (!input.rotCode.IsNullOrEmpty())
                 {
                     var route = await Db.Queryable<MES_ROUTE>().Where(x => x.ROT_CODE == input.rotCode).FirstAsync();
-                    // An unknown rotCode adds no route filter, so the delete then narrows only by
-                    // product and customer.
+                    // An unknown rotCode would add no route filter, so it is refused and nothing
+                    // is deleted.
                     if (route != null)
                     {
                         exp.And(x => x.ROT_ID == route.ID);
                         expOper.And(x => x.ROT_ID == route.ID);
+                    }
+                    else
+                    {
+                        result.IsSuccessed = false;
+                        result.LocaleMsg = new Locale("工艺路线[" + input.rotCode + "]不存在！");
+                        return result;
                     }
                 }
                 if (input.prodCode != null && !input.prodCode.IsNullOrEmpty())
@@ -129,6 +135,12 @@ public partial class Biz
                         expEdge.And(x => x.ROT_ID == route.ID);
                         expAct.And(x => x.ROT_ID == route.ID);
                     }
+                    else
+                    {
+                        result.IsSuccessed = false;
+                        result.LocaleMsg = new Locale("工艺路线[" + input.rotCode + "]不存在！");
+                        return result;
+                    }
                 }
                 if (wo != null)
                 {
@@ -140,8 +152,8 @@ public partial class Biz
                         wo.ROUTE_CODE = "";
                     }
                 }
-                // If wo, rotId and rotCode are all empty or unmatched, the filters have no
-                // conditions and the deletes are unfiltered.
+                // If wo, rotId and rotCode are all empty, the filters have no conditions and the
+                // deletes are unfiltered.
                 if (!string.IsNullOrEmpty(input.wo))
                 {
                     exp.And(x => x.WORK_ORDER == input.wo);
@@ -172,7 +184,10 @@ public partial class Biz
                         .Where(expAct1).ExecuteCommand();
                     // The work-order update is inside the same transaction, so a failed delete
                     // also rolls back the status reset.
-                    db.Updateable(wo).ExecuteCommand();
+                    if (wo != null)
+                    {
+                        db.Updateable(wo).ExecuteCommand();
+                    }
                 });
                 if (!dbTran.IsSuccess)
                 {

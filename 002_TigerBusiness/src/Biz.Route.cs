@@ -16,8 +16,8 @@ namespace Tiger.Business
         {
             /// <summary>
             /// Lets a work order take the route rotId. It is refused while the order's status lies
-            /// strictly between WO_INIT and WO_CLOSED. Otherwise SP_MES_PROD2WO runs and the
-            /// order's route status is set to WO_FORMED.
+            /// strictly between WO_INIT and WO_CLOSED. Otherwise SP_MES_PROD2WO runs and, when it
+            /// succeeds, the order's route status is set to WO_FORMED.
             /// </summary>
             public async Task<ApiAction> SetWoProcess(WoRotInput input)
             {
@@ -51,12 +51,16 @@ namespace Tiger.Business
                     action.Data = parameters[2].Value;
                     action.IsSuccessed = parameters[2].Value.ToInt32() != 0 ? false : true;
                     action.LocaleMsg = new Locale((string)parameters[3].Value.ToString());
+                    if (!action.IsSuccessed)
+                    {
+                        return action;
+                    }
 
                     //事务
                     var db = Db;
-                    // The route status is saved in its own transaction after the procedure. If
-                    // this transaction fails, the procedure's outcome is replaced with a failure
-                    // message.
+                    // The route status is saved, only when the procedure succeeded, in its own
+                    // transaction after it. If this transaction fails, the procedure's outcome is
+                    // replaced with a failure message.
                     var res = db.UseTran(() =>
                         {
                             db.Updateable(wo).ExecuteCommand();

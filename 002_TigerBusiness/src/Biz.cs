@@ -156,6 +156,7 @@ namespace Tiger.Business
                             var prod_code = Db.Queryable<V_USER_PROD>().Where(q => q.USER_ID == userInfo.USER_CODE && q.PROD_CODE == userInfo.PROD_CODE).First();
                             if (prod_code != null)
                             {
+                                logininfo.ORG_CODE = null; // the organisation asked for is not the user's
                                 logininfo.FTY_CODE = prod_code.PROD_CODE;
                                 logininfo.FTY_NAME = prod_code.PROD_NAME;
                             }
@@ -215,6 +216,13 @@ namespace Tiger.Business
             try
             {
                 var query = Db.Queryable<SYS_BS_LOGIN>().Where(x => x.TOKEN == token).First();
+                //判断ORG是否是用户下匹配的
+                if (!Db.Queryable<V_USER_ORG>().Any(q => q.USER_ID == query.USER_ID && q.ORG_CODE == org))
+                {
+                    action.IsSuccessed = false;
+                    action.LocaleMsg = L("SYS.Login.isNotOrgCode");
+                    return action;
+                }
                 query.ORG_CODE = org;
                 query.FTY_CODE = fty;
                 var db = Db;
@@ -318,6 +326,7 @@ namespace Tiger.Business
                             var prod_code = Db.Queryable<V_USER_PROD>().Where(q => q.USER_ID == userInfo.USER_CODE && q.PROD_CODE == userInfo.PROD_CODE).First();
                             if (prod_code != null)
                             {
+                                logininfo.ORG_CODE = null; // the organisation asked for is not the user's
                                 logininfo.PROD_CODE = prod_code.PROD_CODE;
                             }
                             else

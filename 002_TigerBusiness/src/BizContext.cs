@@ -37,27 +37,31 @@ namespace Tiger.Business
             trans.RemoteAddress = $"[{context.Connection.RemoteIpAddress}]:{context.Connection.RemotePort}";
             trans.ApiHost = context.Request.Host.ToString();
             trans.LastActionTime = DateTime.Now;
-            //删除相同客户端相同类型的未完成事务，操作完成后手动删除!
-            if (IsUniqueInSameClient)
+            //并行的请求共用TransactionDic，读写都加锁
+            lock (TransactionDic)
             {
-                var query = TransactionDic
-                    .Where(q => !q.Value.IsFinished && q.Value.GetType() == trans.GetType() &&
-                                q.Value.RemoteAddress == trans.RemoteAddress);
-                foreach (var kv in query)
+                //删除相同客户端相同类型的未完成事务，操作完成后手动删除!
+                if (IsUniqueInSameClient)
                 {
-                    try
+                    var query = TransactionDic
+                        .Where(q => !q.Value.IsFinished && q.Value.GetType() == trans.GetType() &&
+                                    q.Value.RemoteAddress == trans.RemoteAddress);
+                    foreach (var kv in query)
                     {
-                        TransactionDic[kv.Key].Close(false);
-                    }
-                    catch (Exception ex)
-                    {
-                        Logger.Console.Fatal(ex,
-                            $"删除同客户端同类型事务Transaction[{kv.Key}]({TransactionDic[kv.Key].GetType().FullName})异常");
+                        try
+                        {
+                            TransactionDic[kv.Key].Close(false);
+                        }
+                        catch (Exception ex)
+                        {
+                            Logger.Console.Fatal(ex,
+                                $"删除同客户端同类型事务Transaction[{kv.Key}]({TransactionDic[kv.Key].GetType().FullName})异常");
+                        }
                     }
                 }
-            }
 
-            TransactionDic.Add(trans.TransID, trans);
+                TransactionDic.Add(trans.TransID, trans);
+            }
         }
     }
 }

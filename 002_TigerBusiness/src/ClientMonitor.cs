@@ -11,7 +11,7 @@ namespace Tiger.Business
 {
     /// <summary>
     /// Tracks clients that send heartbeats. OnlineClients is read by the scan thread and written by
-    /// Heartbeat.
+    /// Heartbeat, each under a lock on the list.
     /// </summary>
     public class ClientMonitor : IClientMonitor, ITigerMonitor
     {
@@ -58,25 +58,28 @@ namespace Tiger.Business
         /// </summary>
         private void ClientMonitoring()
         {
-            try
+            lock (OnlineClients)
             {
-                // This lazy query is used only for logging. The removal below checks the condition
-                // again against the clock.
-                var timeoutClient = OnlineClients.Where(q => (DateTime.Now - q.LastAccessTime).TotalMinutes > ApiConfig.Client_TimeoutMinutes);
-                foreach (var client in timeoutClient)
+                try
                 {
-                    Logger.Console.Info($"Client[{client.IP}] timeout for {(DateTime.Now - client.LastAccessTime).TotalMinutes} minutes.(id: {client.Id})");
-                }
+                    // This lazy query is used only for logging. The removal below checks the condition
+                    // again against the clock.
+                    var timeoutClient = OnlineClients.Where(q => (DateTime.Now - q.LastAccessTime).TotalMinutes > ApiConfig.Client_TimeoutMinutes);
+                    foreach (var client in timeoutClient)
+                    {
+                        Logger.Console.Info($"Client[{client.IP}] timeout for {(DateTime.Now - client.LastAccessTime).TotalMinutes} minutes.(id: {client.Id})");
+                    }
 
-                // Also drops clients that a heartbeat marked not live, not only timed-out ones.
-                OnlineClients.RemoveAll(q => !q.IsLive || ((DateTime.Now - q.LastAccessTime).TotalMinutes > ApiConfig.Client_TimeoutMinutes));
-            }
-            catch (Exception ex)
-            {
-                Logger.Console.Fatal(ex, "客户端监控线程异常，重置所有客户端");
-                // Clearing everything can be recovered from, because Heartbeat re-adds any client
-                // whose Id is not listed.
-                OnlineClients.Clear();
+                    // Also drops clients that a heartbeat marked not live, not only timed-out ones.
+                    OnlineClients.RemoveAll(q => !q.IsLive || ((DateTime.Now - q.LastAccessTime).TotalMinutes > ApiConfig.Client_TimeoutMinutes));
+                }
+                catch (Exception ex)
+                {
+                    Logger.Console.Fatal(ex, "客户端监控线程异常，重置所有客户端");
+                    // Clearing everything can be recovered from, because Heartbeat re-adds any client
+                    // whose Id is not listed.
+                    OnlineClients.Clear();
+                }
             }
             // 5*60*1000 = 300,000 ms, so a client can stay listed up to five minutes beyond
             // Client_TimeoutMinutes.
@@ -91,14 +94,18 @@ namespace Tiger.Business
             var action = new ApiAction();
             try
             {
-                if (!OnlineClients.Any(q => q.Id == client.Id))
+                Client online;
+                lock (OnlineClients)
                 {
-                    // The caller's object itself is stored. Later heartbeats update the stored
-                    // object found by Id.
-                    OnlineClients.Add(client);
-                    Logger.Console.Info($"Client[{clientIP}] online.(id: {client.Id})");
+                    if (!OnlineClients.Any(q => q.Id == client.Id))
+                    {
+                        // The caller's object itself is stored. Later heartbeats update the stored
+                        // object found by Id.
+                        OnlineClients.Add(client);
+                        Logger.Console.Info($"Client[{clientIP}] online.(id: {client.Id})");
+                    }
+                    online = OnlineClients.FirstOrDefault(q => q.Id == client.Id);
                 }
-                var online = OnlineClients.FirstOrDefault(q => q.Id == client.Id);
                 online.IsLive = true;
                 online.IP = (clientIP.Split(':')[0]).IsNullOrEmpty() ? clientIP : clientIP.Split(':')[0];
                 online.LastAccessTime = DateTime.Now;

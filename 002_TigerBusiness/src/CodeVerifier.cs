@@ -58,6 +58,9 @@ namespace Tiger.Business
             IsMatch = true;
             IsException = false;
             isFinish = false;
+            // The cached rule's details are shared by every verify of it, so their CodeValue is
+            // filled and checked by one verify at a time.
+            lock (Rule)
             try
             {
                 // Regex groups are named by RULE_SEQ; a detail with no group of that name gets an

@@ -226,8 +226,8 @@ namespace Tiger.Business
                     }
                 }
                 // Only the exact sequence "=N'" is rewritten; "= N'" with a space stays as is.
-                // This runs for every database type.
-                if (sql.Contains("=N'"))
+                // This runs for Oracle alone.
+                if (dbType == DbType.Oracle && sql.Contains("=N'"))
                 {
                     sql = sql.Replace("=N'", "='");
                     System.Diagnostics.Debug.WriteLine("适用Oracle：如果等于的值前面带N则去掉，把存在的字符[=N']替换为[=']");

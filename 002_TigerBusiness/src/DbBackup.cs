@@ -34,6 +34,7 @@ namespace Tiger.Business
                 process.StartInfo.RedirectStandardError = true;
                 process.StartInfo.CreateNoWindow = true;
                 process.Start();
+                process.BeginErrorReadLine();//错误输出在后台读掉，管道写满时脚本不会阻塞
 
                 var reader = process.StandardOutput;//截取返回数据
                 var line = "";

@@ -104,7 +104,8 @@ namespace Tiger.Business
                         parameters.Add(new SugarParameter(parName, wInfo.GetValue(entity)?.ToString() ?? ""));
                     }
                     var isExist=await Biz.Db.Queryable<T>().Where(where, parameters.ToArray()).AnyAsync();
-                    if (isExist)
+                    // 数据异常的行即使已存在也保留异常标记
+                    if (isExist && (string)typeInfo.GetValue(entity) != "数据异常")
                     {
 
                         typeInfo.SetValue(entity, "修改", null);

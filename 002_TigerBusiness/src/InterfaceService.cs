@@ -55,6 +55,12 @@ namespace Tiger.Business
         {
             ApiAction _result = new();
             IScheduler scheduler = GetJob(job.JobName);
+            if (scheduler == null)
+            {
+                _result.IsSuccessed = false;
+                _result.Message = "作业[" + job.JobName + "]不存在";
+                return _result;
+            }
             Trigger trigger = scheduler.GetTrigger(job.JobName + "_trigger1");
             // A running trigger is not edited, so its interval changes only between runs.
             if (trigger.Status == TriggerStatus.Running)

@@ -109,6 +109,12 @@ namespace Tiger.Business
             var rst = new ApiAction();
 
             IScheduler scheduler = GetJob(job.JobName);
+            if (scheduler == null)
+            {
+                rst.IsSuccessed = false;
+                rst.Message = $"作业[{job.JobName}]不存在";
+                return rst;
+            }
             // Trigger ids follow the "_trigger1" naming from AddJob, so this only finds jobs that
             // were registered through this service.
             Trigger trigger = scheduler.GetTrigger(job.JobName + "_trigger1");
@@ -231,11 +237,11 @@ namespace Tiger.Business
                 foreach (var job in list)
                 {
                     var jobType = Type.GetType($"{job.AssemblyName}.{job.JobType},{job.AssemblyName}", true);
-                    // Args holds minutes. A job with no trigger list falls back to 3 minutes, so 3
+                    // Args holds minutes. A job with no trigger falls back to 3 minutes, so 3
                     // × 60 × 1000 = 180000 ms.
-                    _schedulerFactory.AddJob(jobType, job.JobName, Triggers.Period(Convert.ToInt32((job.Triggers?[0].Args ?? "3")) * 60 * 1000));
+                    _schedulerFactory.AddJob(jobType, job.JobName, Triggers.Period(Convert.ToInt32((job.Triggers?.FirstOrDefault()?.Args ?? "3")) * 60 * 1000));
                     //如果作业是暂停状态需要把内存中状态改为暂停
-                    if (job.Triggers[0]?.Status == 3)
+                    if (job.Triggers?.FirstOrDefault()?.Status == 3)
                     {
                         // The pause is run later on another thread after 2 seconds rather than
                         // straight away. Status 3 is the stored paused state.
@@ -393,9 +399,8 @@ namespace Tiger.Business
                     if (trigger == null)
                     {
                         trigger = new TSK_TRIG();
-                        // Uses rid even when the job row already existed. In that case this new
-                        // trigger points at an ID different from job.ID.
-                        trigger.JobId = rid;
+                        // job.ID is rid for a new job row, or the stored row's ID.
+                        trigger.JobId = job.ID;
                         trigger.StartTime = DateTime.Now;
                         trigger.NumberOfRuns = 1;
                     }

@@ -133,7 +133,7 @@ namespace Tiger.Business
         {
             TskJobInput? tskJobInput = new TskJobInput();
             // The unit of ToRunEvery depends on Args.Type: milliseconds, seconds, minutes, hours,
-            // days or months, as the cases below show.
+            // days, weeks or months, as the cases below show.
             DateTime lastRunTime = DateTime.Now;
             switch (Args.Type)
             {
@@ -173,10 +173,10 @@ namespace Tiger.Business
                     tskJobInput.input = new U9C_Base_Input() { startTime = Args.Interval > 0 ? Trig.LastRunTime!.Value.AddHours(-Args.Interval).ToString("yyyy-MM-dd HH:mm:ss") : lastRunTime.ToString("yyyy-MM-dd HH:mm:ss"), endTime = Args.ByInterval == "Y" ? lastRunTime.ToString("yyyy-MM-dd HH:mm:ss") : lastRunTime.AddDays(Args.ToRunEvery).ToString("yyyy-MM-dd HH:mm:ss") };
                     break;
                 case TrigArgs.EveryType.EveryMonday:
-                    lastRunTime = Trig.LastRunTime ?? DateTime.Now.AddDays(-7);
+                    lastRunTime = Trig.LastRunTime ?? DateTime.Now.AddDays(-7 * Args.ToRunEvery);
                     //符合条件才可以执行
                     tskJobInput.result = (Args.Interval > 0) || (DateTime.Now - lastRunTime).TotalDays > Args.ToRunEvery * 7;
-                    tskJobInput.input = new U9C_Base_Input() { startTime = Args.Interval > 0 ? Trig.LastRunTime!.Value.AddHours(-Args.Interval).ToString("yyyy-MM-dd HH:mm:ss") : lastRunTime.ToString("yyyy-MM-dd HH:mm:ss"), endTime = Args.ByInterval == "Y" ? lastRunTime.ToString("yyyy-MM-dd HH:mm:ss") : lastRunTime.AddDays(Args.ToRunEvery).ToString("yyyy-MM-dd HH:mm:ss") };
+                    tskJobInput.input = new U9C_Base_Input() { startTime = Args.Interval > 0 ? Trig.LastRunTime!.Value.AddHours(-Args.Interval).ToString("yyyy-MM-dd HH:mm:ss") : lastRunTime.ToString("yyyy-MM-dd HH:mm:ss"), endTime = Args.ByInterval == "Y" ? lastRunTime.ToString("yyyy-MM-dd HH:mm:ss") : lastRunTime.AddDays(Args.ToRunEvery * 7).ToString("yyyy-MM-dd HH:mm:ss") };
                     break;
                 case TrigArgs.EveryType.EverySaturday:
                     lastRunTime = Trig.LastRunTime ?? DateTime.Now.AddDays(-Args.ToRunEvery);
@@ -187,7 +187,7 @@ namespace Tiger.Business
                 case TrigArgs.EveryType.EveryMonth:
                     lastRunTime = Trig.LastRunTime ?? DateTime.Now.AddMonths(-Args.ToRunEvery);
                     //符合条件才可以执行
-                    tskJobInput.result = (Args.Interval > 0) || (DateTime.Now - lastRunTime).TotalDays > (Args.ToRunEvery * DateTime.DaysInMonth(DateTime.Now.Year, DateTime.Now.Month));
+                    tskJobInput.result = (Args.Interval > 0) || DateTime.Now > lastRunTime.AddMonths(Args.ToRunEvery);
                     tskJobInput.input = new U9C_Base_Input() { startTime = Args.Interval > 0 ? Trig.LastRunTime!.Value.AddHours(-Args.Interval).ToString("yyyy-MM-dd HH:mm:ss") : lastRunTime.ToString("yyyy-MM-dd HH:mm:ss"), endTime = Args.ByInterval == "Y" ? lastRunTime.ToString("yyyy-MM-dd HH:mm:ss") : lastRunTime.AddMonths(Args.ToRunEvery).ToString("yyyy-MM-dd HH:mm:ss") };
                     break;
             }

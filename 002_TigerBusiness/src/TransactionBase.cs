@@ -82,7 +82,10 @@ namespace Tiger.Business
         public virtual void Dispose()
         {
             // Only removes the entry from the dictionary; nothing else is released here.
-            BizContext.TransactionDic.Remove(this.TransID);
+            lock (BizContext.TransactionDic)
+            {
+                BizContext.TransactionDic.Remove(this.TransID);
+            }
         }
     }
 }

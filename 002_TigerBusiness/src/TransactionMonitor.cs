@@ -55,32 +55,35 @@ namespace Tiger.Business
         /// </summary>
         private void TransactionMonitoring()
         {
-            try
+            lock (BizContext.TransactionDic)
             {
-                // Finished transactions are closed regardless of age. Idle time counts from
-                // LastActionTime, which NewTransaction sets and AddHistory refreshes.
-                var timeoutKeys = BizContext.TransactionDic.Where(q => (DateTime.Now - q.Value.LastActionTime).TotalHours > ApiConfig.Transaction_TimeoutHours || q.Value.IsFinished).Select(q => q.Key);
-                if (timeoutKeys.Count() > 0)
+                try
                 {
-                    foreach (var key in timeoutKeys)
+                    // Finished transactions are closed regardless of age. Idle time counts from
+                    // LastActionTime, which NewTransaction sets and AddHistory refreshes.
+                    var timeoutKeys = BizContext.TransactionDic.Where(q => (DateTime.Now - q.Value.LastActionTime).TotalHours > ApiConfig.Transaction_TimeoutHours || q.Value.IsFinished).Select(q => q.Key);
+                    if (timeoutKeys.Count() > 0)
                     {
-                        // Each key has its own try, so one failing close does not stop the rest.
-                        try
+                        foreach (var key in timeoutKeys)
                         {
-                            // Passing false means no history log is written for transactions
-                            // closed here.
-                            BizContext.TransactionDic[key].Close(false);
-                        }
-                        catch (Exception ex)
-                        {
-                            Logger.Console.Fatal(ex, $"删除超时的Transaction[{key}]({BizContext.TransactionDic[key].GetType().FullName})异常");
+                            // Each key has its own try, so one failing close does not stop the rest.
+                            try
+                            {
+                                // Passing false means no history log is written for transactions
+                                // closed here.
+                                BizContext.TransactionDic[key].Close(false);
+                            }
+                            catch (Exception ex)
+                            {
+                                Logger.Console.Fatal(ex, $"删除超时的Transaction[{key}]({BizContext.TransactionDic[key].GetType().FullName})异常");
+                            }
                         }
                     }
                 }
-            }
-            catch (Exception ex)
-            {
-                Logger.Console.Fatal(ex, "事务监控线程异常");
+                catch (Exception ex)
+                {
+                    Logger.Console.Fatal(ex, "事务监控线程异常");
+                }
             }
             // 10*60*1000 = 600,000 ms, so a transaction can stay open up to ten minutes past its
             // timeout or finish.

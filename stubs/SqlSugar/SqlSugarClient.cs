@@ -13,7 +13,7 @@ using MySqlConnector;
 
 namespace SqlSugar;
 
-public enum DbType { MySql, Sqlite }
+public enum DbType { MySql, Sqlite, Oracle }
 public enum DbLockType { Wait }
 public enum OrderByType { Asc, Desc }
 public enum JoinType { Inner }

@@ -248,13 +248,11 @@ public class CodeRuleCache : ICodeRuleCache
                             }
                             break;
                         case BAS_CODE_DTL.SERIAL_RESETs.ByWeek:
-                            // Resets when the stored date's weekday value is above zero and
-                            // today's value is zero, or when seven or more calendar days have
-                            // passed since the stored date.
+                            // Resets when today's weekday value is below the stored date's (a new
+                            // week, from Sunday, has begun), or when seven or more calendar days
+                            // have passed since the stored date.
                             if ((sn.SERIAL_DATE.Date.DayOfWeek.GetValue()
-                                        > 0
-                                    && DateTime.Now.Date.DayOfWeek.GetValue()
-                                        == 0)
+                                        > DateTime.Now.Date.DayOfWeek.GetValue())
                                 || (DateTime.Now.Date - sn.SERIAL_DATE.Date).TotalDays >= 7)
                             {
                                 ret = rule.SERIAL_MIN;
