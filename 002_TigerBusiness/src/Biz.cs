@@ -187,7 +187,10 @@ namespace Tiger.Business
                             res.Data = null;
                             res.LocaleMsg = L("SYS.Login.dbTranError");
                         }
-                        res.Data = logininfo;
+                        else
+                        {
+                            res.Data = logininfo;
+                        }
                     }
                     else
                     {
@@ -357,7 +360,10 @@ namespace Tiger.Business
                             res.Data = null;
                             res.LocaleMsg = L("SYS.Login.dbTranError");
                         }
-                        res.Data = logininfo;
+                        else
+                        {
+                            res.Data = logininfo;
+                        }
                     }
                     else
                     {

@@ -131,7 +131,7 @@ namespace Tiger.Business
             //修改数据库中的trigger的Args
             TSK_TRIG triggerEntity = Biz.Db.Queryable<TSK_TRIG>().Where(x => x.JobId == job.ID).First();
             // If no trigger row is found, only the job row is updated, but the in-memory trigger
-            // below is still changed.
+            // below is still changed when the transaction succeeds.
             if (triggerEntity != null)
             {
                 triggerEntity.Status = (int)trigger.Status;
@@ -150,7 +150,7 @@ namespace Tiger.Business
                     Biz.Db.Updateable(triggerEntity, "system").ExecuteCommand();
                 }
             });
-            // A failed transaction is recorded in rst, yet the in-memory update below still runs.
+            // A failed transaction is recorded in rst, and the in-memory trigger stays as it is.
             if (!dbResult.IsSuccess)
             {
                 //保存到数据库异常
@@ -158,6 +158,7 @@ namespace Tiger.Business
                     .CatchExceptionWithLog(
                     dbResult.ErrorException,
                     "作业保存到数据库异常");
+                return rst;
             }
 
             //修改Sundial内存中的trigger的Args
