@@ -101,8 +101,7 @@ public class SqlSugarClient {
 	public Insertable<T> Insertable<T>(T insertObj) where T : class, new() => new(this, [insertObj]);
 	public Insertable<T> Insertable<T>(List<T> insertObjs) where T : class, new() => new(this, insertObjs);
 	public Updateable<T> Updateable<T>() where T : class, new() => new(this, []);
-	/// <summary>A null entity updates nothing.</summary>
-	public Updateable<T> Updateable<T>(T updateObj) where T : class, new() => new(this, updateObj == null ? [] : [updateObj]);
+	public Updateable<T> Updateable<T>(T updateObj) where T : class, new() => new(this, [updateObj]);
 	public Updateable<T> Updateable<T>(List<T> updateObjs) where T : class, new() => new(this, updateObjs);
 	public Deleteable<T> Deleteable<T>() where T : class, new() => new(this);
 	public Deleteable<T> Deleteable<T>(T deleteObj) where T : class, new() => new Deleteable<T>(this).Where(deleteObj);
